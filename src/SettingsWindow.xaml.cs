@@ -51,9 +51,9 @@ public partial class SettingsWindow : Window
         ChkVsync.IsChecked = GetValue(content, "vsync", "true").ToLower() == "true";
 
         // Parse Volumes
-        if (double.TryParse(GetValue(content, "master", "0.5"), out double m)) SldMaster.Value = m;
-        if (double.TryParse(GetValue(content, "sfx", "0.8"), out double s)) SldSfx.Value = s;
-        if (double.TryParse(GetValue(content, "music", "0.3"), out double mus)) SldMusic.Value = mus;
+        if (double.TryParse(GetValue(content, "master", "0.5"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double m)) SldMaster.Value = m;
+        if (double.TryParse(GetValue(content, "sfx", "0.8"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double s)) SldSfx.Value = s;
+        if (double.TryParse(GetValue(content, "music", "0.3"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double mus)) SldMusic.Value = mus;
     }
 
     private string GetValue(string text, string key, string fallback)
