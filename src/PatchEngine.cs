@@ -278,11 +278,10 @@ public class PatchEngine
                 }
             }
         }
-        catch { }
+        catch (HttpRequestException) { }
 
         // 2. Try fetching patch-state.json.gz from the specified channel folder
         string url = _baseUrl + _channel + "/patch-state.json.gz";
-        try
         {
             using var resp = await Http.GetAsync(url, ct);
             if (resp.IsSuccessStatusCode)
@@ -338,7 +337,6 @@ public class PatchEngine
                 }
             }
         }
-        catch { }
 
         return items;
     }

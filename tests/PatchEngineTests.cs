@@ -149,6 +149,21 @@ public class PatchEngineTests : IDisposable
         Assert.False(File.Exists(ClientFile("game.dll")));
     }
 
+    [Theory]
+    [InlineData(null, "")] // server unreachable
+    [InlineData("/patch.json", "{\"build\":\"57\",\"files\":[{\"filename\":\"game.dll\"}]}")]
+    [InlineData("/live/patch-state.json.gz", "{\"build\":57,\"files\":{}}")] // not gzipped
+    public async Task UnreachableServerOrMalformedList_FailsInsteadOfUpToDate(string? path, string body)
+    {
+        if (path == null) _listener.Stop();
+        else _served[path] = Encoding.UTF8.GetBytes(body);
+
+        var (ok, _) = await RunAsync();
+
+        Assert.False(ok);
+        Assert.StartsWith("Info: ", _lastStatus);
+    }
+
     [Fact]
     public async Task FilenameOutsideTheClientFolder_IsRefused()
     {
