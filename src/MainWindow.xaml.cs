@@ -329,7 +329,7 @@ public partial class MainWindow : Window
             // For each item the first folder in the list that holds it wins, so the knightonline
             // folder is preferred over the LibreKO one.
             string? runtimeSrcDir = runtimeDirs.FirstOrDefault(d => File.Exists(Path.Combine(d, "coreclr.dll")));
-            string? libreDotNetSrc = runtimeDirs.Select(d => Path.Combine(d, "LibreKO.dll")).FirstOrDefault(File.Exists);
+            string? libreKoDllSrc = runtimeDirs.Select(d => Path.Combine(d, "LibreKO.dll")).FirstOrDefault(File.Exists);
             string? manifestSrc = runtimeDirs.Select(d => Path.Combine(d, ".dotnet-publish-manifest")).FirstOrDefault(File.Exists);
 
             string[] appDataDirs = [
@@ -378,9 +378,9 @@ public partial class MainWindow : Window
                     }
 
                     // Synchronize LibreKO.dll content if different size or content
-                    if (libreDotNetSrc != null)
+                    if (libreKoDllSrc != null)
                     {
-                        byte[] bytesSrc = File.ReadAllBytes(libreDotNetSrc);
+                        byte[] bytesSrc = File.ReadAllBytes(libreKoDllSrc);
                         string targetPath = Path.Combine(appDataDir, "LibreKO.dll");
                         // A size check first avoids reading the target when the lengths already
                         // differ; otherwise a full byte compare decides.
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
                         if (shouldSync)
                         {
                             File.WriteAllBytes(targetPath, bytesSrc);
-                            Log($"[SyncAppDataDlls] Synced {libreDotNetSrc} to {targetPath} ({bytesSrc.Length} bytes)");
+                            Log($"[SyncAppDataDlls] Synced {libreKoDllSrc} to {targetPath} ({bytesSrc.Length} bytes)");
                         }
                     }
                 }
